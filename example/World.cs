@@ -61,6 +61,7 @@ namespace Example
             payloadShared.m_attackForce = 100f;
             payloadShared.m_attack.m_projectileVel = 20f;
             _payload.transform.Find("attach").gameObject.AddComponent<BoxCollider>();
+            _payload.transform.Find("attach").localRotation = Quaternion.LookRotation(new Vector3(1f, 0f, 0f));
 
             var catapult = Child(_prefabs, "Catapult").AddComponent<Catapult>();
             catapult.m_forceVector = Child(catapult.gameObject, "forceVector", new Vector3(0f, 0.5f, 1f)).transform;

@@ -110,7 +110,7 @@ namespace Tests
             var held = payload.transform.Find("attach");
             Assert.False(held.gameObject.activeSelf);
             Assert.Equal(0.25f * HeldModel.AutoRatio / 0.6f, held.localScale.x, 3);
-            Assert.NotNull(payload.transform.Find(HeldModel.WorldModelName));
+            Assert.Equal(payload.transform.Find(HeldModel.WorldModelName).forward.ToString(), held.Find("attachobj").forward.ToString());
         }
 
         [Fact]

@@ -73,13 +73,13 @@ namespace ThrowableExplosivePayloads.Payload
                 held.transform.localPosition = attach.localPosition;
                 held.transform.localRotation = attach.localRotation;
 
-                // The inner copy keeps the original's scale and rotation, which leaves the outer
-                // root's scale free for ApplyScale to set directly.
+                // The inner copy keeps the original's scale, which leaves the outer root's scale
+                // free for ApplyScale to set directly; the rotation stays on the outer root alone.
                 GameObject inner = Object.Instantiate(attach.gameObject, held.transform, false);
                 inner.name = "attachobj";
                 inner.SetActive(true);
                 inner.transform.localPosition = Vector3.zero;
-                inner.transform.localRotation = attach.localRotation;
+                inner.transform.localRotation = Quaternion.identity;
                 inner.transform.localScale = attach.localScale;
             }
             held.name = "attach";

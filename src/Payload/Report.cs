@@ -155,8 +155,8 @@ namespace ThrowableExplosivePayloads.Payload
                         // Nested items that are not Unity objects or strings use ToString instead
                         // of Value, so a collection inside a collection is not expanded; the list
                         // is cut at 40 items followed by an ellipsis.
-                        items.Add(item is UnityEngine.Object || item is string || item == null ? Value(item) : item.ToString());
                         if (items.Count >= 40) { items.Add("..."); break; }
+                        items.Add(item is UnityEngine.Object || item is string || item == null ? Value(item) : item.ToString());
                     }
                     return $"[{string.Join(", ", items)}]";
                 default: return v.ToString();
