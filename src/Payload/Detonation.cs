@@ -202,7 +202,7 @@ namespace ThrowableExplosivePayloads.Payload
             // Casts from 1 m above the payload, 3 m down, so ground down to 2 m below the resting
             // point counts. RaycastAll returns hits in no particular order, which is why the
             // nearest hit is searched for by hand.
-            foreach (var hit in Physics.RaycastAll(position + (Vector3.up * 1f), Vector3.down, 3f, _groundMask, QueryTriggerInteraction.Ignore))
+            foreach (var hit in Physics.RaycastAll(position + Vector3.up, Vector3.down, 3f, _groundMask, QueryTriggerInteraction.Ignore))
             {
                 // Colliders that belong to any projectile are skipped, so they are never taken as
                 // ground.
@@ -280,7 +280,7 @@ namespace ThrowableExplosivePayloads.Payload
             hit.m_damage.Add(item.GetDamage(), 1);
             // Unity's bool conversion treats a missing or destroyed status effect as false, which
             // leaves the hash at 0.
-            hit.m_statusEffectHash = (bool)shared.m_attackStatusEffect ? shared.m_attackStatusEffect.NameHash() : 0;
+            hit.m_statusEffectHash = shared.m_attackStatusEffect ? shared.m_attackStatusEffect.NameHash() : 0;
             hit.m_skillLevel = 1f;
             hit.m_itemLevel = (short)item.m_quality;
             hit.m_itemWorldLevel = (byte)item.m_worldLevel;

@@ -159,7 +159,7 @@ namespace ThrowableExplosivePayloads.Payload
         /// thrown projectiles and the held model. Safe to call any time.
         public static void ApplySettings()
         {
-            Log.Guard("PayloadItem.ApplySettings", (Action)delegate
+            Log.Guard("PayloadItem.ApplySettings", () =>
             {
                 if (!Ready) return;
                 // Always derived from the ember charge's original stamina rather than the current

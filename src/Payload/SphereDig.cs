@@ -137,8 +137,7 @@ namespace ThrowableExplosivePayloads.Payload
             var modified = ModifiedHeight(tc);
 
             hmap.WorldToVertex(pos, out var cx, out var cy);
-            var min = tc.transform.position.y;
-            var centreY = pos.y - min;
+            var centreY = pos.y - tc.transform.position.y;
 
             // For example, a 3 m radius on a 1 m grid scans 3 vertices each way, a 7 by 7 square,
             // and then skips every vertex 3 m or more from the centre, such as the corners.
