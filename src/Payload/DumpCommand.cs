@@ -48,7 +48,7 @@ namespace ThrowableExplosivePayloads.Payload
         static string Build()
         {
             StringBuilder sb = new StringBuilder();
-            sb.AppendLine("Throwable Explosive Payloads 1.0.5 dump, " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + ", Valheim " + Version.CurrentVersion);
+            sb.AppendLine(Plugin.PluginName + " " + Plugin.PluginVersion + " dump, " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + ", Valheim " + Version.CurrentVersion);
             sb.AppendLine("Config: " + PluginConfig.Describe());
             // Reports the values computed by the last ApplySettings, or their defaults when setup
             // never completed.
