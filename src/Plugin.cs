@@ -41,7 +41,7 @@ namespace ThrowableExplosivePayloads
 
         private void Start()
         {
-            Log.Info($"{PluginName} {PluginVersion} loaded (Valheim {Version.CurrentVersion}, network {42u}). Config: {PluginConfig.Describe()}");
+            Log.Info($"{PluginName} {PluginVersion} loaded (Valheim {Version.CurrentVersion}, network 42). Config: {PluginConfig.Describe()}");
         }
 
         private void OnDestroy()
