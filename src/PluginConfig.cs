@@ -13,9 +13,9 @@ using ThrowableExplosivePayloads.Core;
 
 namespace ThrowableExplosivePayloads
 {
-    // Configuration Manager sort labels, so the settings always open in this order ("1 - Throwing" < "2 - Visuals" < "9 - Debug").
     internal static class PluginConfig
     {
+        // Configuration Manager sort labels, so the settings always open in this order ("1 - Throwing" < "2 - Visuals" < "9 - Debug").
         private const string ThrowSection = "1 - Throwing";
         private const string VisualSection = "2 - Visuals";
         private const string DebugSection = "9 - Debug";

@@ -23,10 +23,10 @@ namespace ThrowableExplosivePayloads.Payload
         // Child of a hidden, inactive template parent that survives scene loads; it carries the PayloadDetonator.
         public const string TriggerName = "TEP_PayloadDetonator";
 
+        private static GameObject _trigger;
         /// <summary>
         /// Layer mask built lazily in Detonate; 0 means it has not been built yet.
         /// </summary>
-        private static GameObject _trigger;
         private static int _groundMask;
 
         // The projectile prefab whose hit makes the payload's explosion: the payload's own attack projectile,
