@@ -56,9 +56,9 @@ namespace ThrowableExplosivePayloads.Payload
             PayloadSize = MaxExtent(attach, payload.transform);
             EmberSize = emberAttach != null ? MaxExtent(emberAttach, ember.transform) : 0f;
 
-            Transform fresh = attach.Find("attachobj");
+            Transform attachObj = attach.Find("attachobj");
             GameObject held;
-            if (fresh != null)
+            if (attachObj != null)
             {
                 //  'attach' already holds an 'attachobj': copy it as is
                 held = Object.Instantiate(attach.gameObject, payload.transform, false);
@@ -91,10 +91,10 @@ namespace ThrowableExplosivePayloads.Payload
             attach.name = WorldModelName;
 
             _held = held.transform;
-            _wrapped = fresh == null;
+            _wrapped = attachObj == null;
             _originalScale = attach.localScale;
             Log.Info($"Held model: '{payload.name}/attach' (was at {attach.localPosition}, rot {attach.localRotation.eulerAngles}, scale {attach.localScale}, " +
-                $"active {attach.gameObject.activeSelf}, had attachobj {fresh != null}); payload size {PayloadSize:0.###} m, ember charge size {EmberSize:0.###} m; " +
+                $"active {attach.gameObject.activeSelf}, had attachobj {attachObj != null}); payload size {PayloadSize:0.###} m, ember charge size {EmberSize:0.###} m; " +
                 $"original renamed '{WorldModelName}'");
         }
 
